@@ -203,7 +203,7 @@ namespace ZENMETRA.Notification.Mail.Clients
                         {
                             // The Server setting must be a full EWS endpoint URI. A bare host name
                             // makes the Uri constructor throw UriFormatException.
-                            _service = new ExchangeService(_instanceSettings.Version)
+                            _service = new ExchangeService((ExchangeVersion)_instanceSettings.Version)
                             {
                                 Url = new Uri(_instanceSettings.Server),
                                 Credentials = new WebCredentials(_instanceSettings.UserName, _instanceSettings.Password)

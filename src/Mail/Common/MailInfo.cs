@@ -78,6 +78,7 @@ namespace ZENMETRA.Notification.Mail.Common
                     var contentId = "CONTENT_ID" + contentIdCounter + "." + ext;
                     var imgInfo = new AttachmentInfo(contentId, imgBytes);
                     imgInfo.InlineContentId = contentId;
+                    imgInfo.IsInline = true;
                     this.Attachments.Add(imgInfo);
                     // Replace swaps every occurrence, so a repeated identical image is rewritten
                     // at its first match.
