@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Xml.Linq;
 using MimeKit;
 using StandIns;
 using Xunit;
@@ -33,5 +34,18 @@ namespace ZENMETRA.Notification.Tests
         {
             return Started.Smtp.Received.Select(d => (d, MimeMessage.Load(d.File))).Single(m => m.Item2.Subject == subject);
         }
+
+        /// <summary>
+        /// The CreateItem requests that the Exchange stand-in stored under a mailbox for an item
+        /// with the subject.
+        /// </summary>
+        public static XElement[] ExchangeRequests(string mailbox, string subject)
+        {
+            var folder = Path.Combine(Started.Settings.Folder, mailbox);
+            return !Directory.Exists(folder) ? new XElement[0] : Directory.GetFiles(folder).Select(XElement.Load)
+                .Where(r => r.Descendants(Types + "Subject").Any(s => s.Value == subject)).ToArray();
+        }
+
+        public static readonly XNamespace Types = "http://schemas.microsoft.com/exchange/services/2006/types";
     }
 }

@@ -53,6 +53,22 @@ namespace ZENMETRA.Notification.Tests
         }
 
         [Fact]
+        public void PlainTextMailLeavesInlinePartsOutAndAsksForADeliveryReceipt()
+        {
+            var mail = new MailInfo { From = Servers.Started.Settings.User, Subject = "plain " + Guid.NewGuid(), Body = "plain text", IsDeliveryReceiptRequested = true };
+            mail.ToRecipients.Add("to@example.com");
+            mail.Attachments.Add(new AttachmentInfo("logo.png", new byte[] { 1 }) { IsInline = true, InlineContentId = "logo" });
+            mail.Attachments.Add(new AttachmentInfo("notes.txt", new byte[] { 2 }));
+
+            NMail.DefaultMailClient.CreateNew(Settings(Servers.Started.Settings.Password)).SendMail(mail);
+
+            var message = Servers.ReceivedMail(mail.Subject).Message;
+            Assert.Equal("plain text", message.TextBody);
+            Assert.Equal("notes.txt", ((MimePart)Assert.Single(message.BodyParts, p => p.ContentType.MediaType != "text")).FileName);
+            Assert.Equal(Servers.Started.Settings.User, message.Headers["Return-Receipt-To"]);
+        }
+
+        [Fact]
         public void RefusedLoginMakesSendMailThrow()
         {
             var mail = new MailInfo { From = Servers.Started.Settings.User, Subject = "refused", Body = "text" };

@@ -100,6 +100,7 @@ namespace ZENMETRA.Notification.Mail.Clients
             /// <param name="message"></param>
             public void SendMail(MailInfo message)
             {
+                ValidateEmailMessage(message);
                 var service = GetExchangeClient();
                 var email = MapToExchangeMessage(service, message);
 
@@ -178,6 +179,7 @@ namespace ZENMETRA.Notification.Mail.Clients
                 task.StartDate = taskInfo.StartDate;
                 task.DueDate = taskInfo.DueDate;
                 task.ReminderMinutesBeforeStart = taskInfo.RemindeMinutesBeforeStart;
+                task.Importance = (Importance)taskInfo.Priority;
                 task.Save();
 
                 // Saving an existing item to another folder stores a copy in each user's Tasks
