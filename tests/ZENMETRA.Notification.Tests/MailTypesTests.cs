@@ -96,8 +96,13 @@ namespace ZENMETRA.Notification.Tests
         }
 
         [Fact]
-        public void MailInfoWithAttachmentsRoundTripsAsADataContract()
+        public void MailInfoWithAttachmentsRoundTripsAsADataContractAndSettingsCloneTheirType()
         {
+            var settings = new Oauth2SmtpClientSettings { Server = "smtp.example.com", ClientId = "client" };
+            var clone = Assert.IsType<Oauth2SmtpClientSettings>(settings.Clone());
+            settings.Server = "changed";
+            Assert.Equal(("smtp.example.com", "client"), (clone.Server, clone.ClientId));
+
             var mail = new MailInfo { Subject = "s", Body = "b", From = "a@example.com", IsHtml = true };
             mail.ToRecipients.Add("to@example.com");
             mail.Attachments.Add(new AttachmentInfo("a.txt", new byte[] { 7 }) { FileName = "/tmp/a.txt", IsInline = true, InlineContentId = "id1" });
