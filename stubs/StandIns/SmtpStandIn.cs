@@ -99,16 +99,18 @@ namespace StandIns
                 return Decode(Net.ReadLine(stream));
             }
 
+            string FirstResponse(string challenge) => initialResponse != null ? Decode(initialResponse) : Ask(challenge);
+
             switch (mechanism)
             {
                 case "PLAIN":
-                    var plain = (initialResponse != null ? Decode(initialResponse) : Ask("")).Split('\0');
+                    var plain = FirstResponse("").Split('\0');
                     return Account(plain[1], plain[2]);
                 case "LOGIN":
-                    var user = initialResponse != null ? Decode(initialResponse) : Ask("VXNlcm5hbWU6");
+                    var user = FirstResponse("VXNlcm5hbWU6");
                     return Account(user, Ask("UGFzc3dvcmQ6"));
                 case "XOAUTH2":
-                    var fields = (initialResponse != null ? Decode(initialResponse) : Ask("")).Split('\x01');
+                    var fields = FirstResponse("").Split('\x01');
                     var name = fields[0].Substring("user=".Length);
                     var token = fields[1].Substring("auth=Bearer ".Length);
                     return _userByToken.TryGetValue(token, out var owner) && owner == name ? name : null;
