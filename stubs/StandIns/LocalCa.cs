@@ -35,7 +35,7 @@ namespace StandIns
         public int CrlPort { get; }
 
         /// <summary>
-        /// A server certificate for the names and 127.0.0.1, naming the CRL.
+        /// A server certificate for the names and 127.0.0.1, naming the CRL, valid as long as the CA.
         /// </summary>
         public X509Certificate2 Issue(params string[] dnsNames)
         {
@@ -48,7 +48,7 @@ namespace StandIns
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
             request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(_ca, true, false));
             request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension(new[] { _crlUrl }));
-            using var certificate = request.Create(_ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30), RandomNumberGenerator.GetBytes(8));
+            using var certificate = request.Create(_ca, _ca.NotBefore, _ca.NotAfter, RandomNumberGenerator.GetBytes(8));
             return X509CertificateLoader.LoadPkcs12(certificate.CopyWithPrivateKey(key).Export(X509ContentType.Pfx), null);
         }
 
