@@ -1,6 +1,7 @@
 // Replacement of the EWS Managed API (Microsoft.Exchange.WebServices.Data), which no package
 // registry serves: only the members that ZENMETRA.Notification calls. Each Send, SendAndSaveCopy and
-// Save posts one EWS-style CreateItem SOAP request to ExchangeService.Url with Basic credentials.
+// Save posts one EWS-style CreateItem SOAP request, and each Copy one CopyItem request, to
+// ExchangeService.Url with Basic credentials.
 using System;
 using System.IO;
 using System.Linq;
@@ -57,17 +58,33 @@ namespace Microsoft.Exchange.WebServices.Data
         public ImpersonatedUserId ImpersonatedUserId { get; set; }
 
         /// <summary>
-        /// Posts one CreateItem request for the item and throws on an HTTP error or an Error
-        /// response, with the server's text.
+        /// Posts one CreateItem request for the item and returns the new item's ID.
         /// </summary>
-        internal void CreateItem(XElement item, string messageDisposition, SendInvitationsMode? invitations, FolderId savedItemFolderId)
+        internal string CreateItem(XElement item, string messageDisposition, SendInvitationsMode? invitations, FolderId savedItemFolderId)
         {
             var createItem = new XElement(Messages + "CreateItem",
                 new XAttribute("MessageDisposition", messageDisposition ?? "SaveOnly"),
                 savedItemFolderId == null ? null : new XElement(Messages + "SavedItemFolderId", savedItemFolderId.ToXml()),
                 new XElement(Messages + "Items", item));
             if (invitations != null) createItem.SetAttributeValue("SendMeetingInvitations", invitations);
+            return Post(createItem);
+        }
 
+        /// <summary>
+        /// Posts one CopyItem request that copies the item to the folder and returns the copy's ID.
+        /// </summary>
+        internal string CopyItem(string itemId, FolderId toFolderId)
+        {
+            return Post(new XElement(Messages + "CopyItem", new XElement(Messages + "ToFolderId", toFolderId.ToXml()),
+                new XElement(Messages + "ItemIds", new XElement(Types + "ItemId", new XAttribute("Id", itemId ?? "")))));
+        }
+
+        /// <summary>
+        /// Posts the operation and throws on an HTTP error or an Error response, with the server's
+        /// text; returns the ID of the item in the response.
+        /// </summary>
+        private string Post(XElement operation)
+        {
             var header = new XElement(Soap + "Header", new XElement(Types + "RequestServerVersion", new XAttribute("Version", RequestedServerVersion)));
             if (ImpersonatedUserId != null)
                 header.Add(new XElement(Types + "ExchangeImpersonation",
@@ -75,7 +92,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
             var envelope = new XElement(Soap + "Envelope",
                 new XAttribute(XNamespace.Xmlns + "soap", Soap), new XAttribute(XNamespace.Xmlns + "t", Types), new XAttribute(XNamespace.Xmlns + "m", Messages),
-                header, new XElement(Soap + "Body", createItem));
+                header, new XElement(Soap + "Body", operation));
 
             using var request = new HttpRequestMessage(HttpMethod.Post, Url) { Content = new StringContent(envelope.ToString(), Encoding.UTF8, "text/xml") };
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic",
@@ -85,9 +102,10 @@ namespace Microsoft.Exchange.WebServices.Data
             if (!response.IsSuccessStatusCode)
                 throw new Exception($"The request failed. ({(int)response.StatusCode}) {response.ReasonPhrase} {text}");
 
-            var message = XDocument.Parse(text).Descendants(Messages + "CreateItemResponseMessage").Single();
+            var message = XDocument.Parse(text).Descendants(Messages + operation.Name.LocalName + "ResponseMessage").Single();
             if ((string)message.Attribute("ResponseClass") == "Error")
                 throw new Exception((string)message.Element(Messages + "MessageText"));
+            return (string)message.Descendants(Types + "ItemId").Single().Attribute("Id");
         }
     }
 }

@@ -1,5 +1,6 @@
 // Replacement of the EWS Managed API's items (Microsoft.Exchange.WebServices.Data): only the members
-// that ZENMETRA.Notification calls; each item writes its fields into its CreateItem request.
+// that ZENMETRA.Notification calls; each item writes its fields into its CreateItem request. As in
+// EWS, an item is created once: creating it again throws, and Copy stores a copy in another folder.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -97,6 +98,7 @@ namespace Microsoft.Exchange.WebServices.Data
     {
         private readonly ExchangeService _service;
         private readonly string _elementName;
+        private string _id;
 
         protected Item(ExchangeService service, string elementName)
         {
@@ -116,10 +118,16 @@ namespace Microsoft.Exchange.WebServices.Data
 
         protected void Create(string messageDisposition, SendInvitationsMode? invitations, FolderId folderId)
         {
+            if (_id != null) throw new InvalidOperationException("The item has already been created and has an ID; it can't be created again.");
             var item = new XElement(ExchangeService.Types + _elementName, Field("Subject", Subject),
                 Body == null ? null : new XElement(ExchangeService.Types + "Body", new XAttribute("BodyType", Body.BodyType), Body.Text ?? ""),
                 Fields());
-            _service.CreateItem(item, messageDisposition, invitations, folderId);
+            _id = _service.CreateItem(item, messageDisposition, invitations, folderId);
+        }
+
+        public void Copy(FolderId destinationFolderId)
+        {
+            _service.CopyItem(_id, destinationFolderId);
         }
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for an Exchange server: HTTP on 127.0.0.1 at /EWS/Exchange.asmx with Basic credentials
-// checked against its account; each CreateItem request is written as a file to its folder, under
-// the mailbox it targets (the folder's mailbox, else the impersonated user, else the account).
+// checked against its account; each CreateItem request is written as a file named by the new item's
+// ID to its folder, under the mailbox it targets (the folder's mailbox, else the impersonated user,
+// else the account); a CopyItem request is written the same way, with the copied item's Items.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,26 +35,31 @@ namespace StandIns
             if (request.Headers.GetValueOrDefault("Authorization") != basic)
                 return new HttpResponse(401, "text/plain", "Unauthorized");
 
-            string error = null;
+            string error = null, id = Guid.NewGuid().ToString(), operation = "CreateItem";
             try
             {
-                var createItem = XDocument.Parse(request.Body).Descendants(Messages + "CreateItem").Single();
-                var mailbox = (string)createItem.Element(Messages + "SavedItemFolderId")?.Descendants(Types + "EmailAddress").FirstOrDefault()
-                              ?? (string)createItem.Document.Descendants(Types + "SmtpAddress").FirstOrDefault()
+                var call = XDocument.Parse(request.Body).Descendants().Single(e => e.Name == Messages + "CreateItem" || e.Name == Messages + "CopyItem");
+                operation = call.Name.LocalName;
+                var mailbox = (string)call.Element(Messages + (operation == "CopyItem" ? "ToFolderId" : "SavedItemFolderId"))?.Descendants(Types + "EmailAddress").FirstOrDefault()
+                              ?? (string)call.Document.Descendants(Types + "SmtpAddress").FirstOrDefault()
                               ?? _settings.User;
+                if (operation == "CopyItem")
+                    call.Add(XDocument.Load(Directory.GetFiles(_settings.Folder, Path.GetFileName((string)call.Descendants(Types + "ItemId").Single().Attribute("Id")) + ".xml",
+                        SearchOption.AllDirectories).Single()).Descendants(Messages + "Items").Single());
                 var folder = Directory.CreateDirectory(Path.Combine(_settings.Folder, Path.GetFileName(mailbox))).FullName;
-                File.WriteAllText(Path.Combine(folder, Guid.NewGuid() + ".xml"), request.Body);
+                File.WriteAllText(Path.Combine(folder, id + ".xml"), call.Document.ToString());
             }
             catch (Exception e) when (e is System.Xml.XmlException or InvalidOperationException)
             {
                 error = "The request is invalid: " + e.Message;
             }
 
-            var message = new XElement(Messages + "CreateItemResponseMessage", new XAttribute("ResponseClass", error == null ? "Success" : "Error"),
+            var message = new XElement(Messages + operation + "ResponseMessage", new XAttribute("ResponseClass", error == null ? "Success" : "Error"),
                 error == null ? null : new XElement(Messages + "MessageText", error),
-                new XElement(Messages + "ResponseCode", error == null ? "NoError" : "ErrorInvalidRequest"));
+                new XElement(Messages + "ResponseCode", error == null ? "NoError" : "ErrorInvalidRequest"),
+                error == null ? new XElement(Messages + "Items", new XElement(Types + "Item", new XElement(Types + "ItemId", new XAttribute("Id", id)))) : null);
             var envelope = new XElement(Soap + "Envelope", new XElement(Soap + "Body",
-                new XElement(Messages + "CreateItemResponse", new XElement(Messages + "ResponseMessages", message))));
+                new XElement(Messages + operation + "Response", new XElement(Messages + "ResponseMessages", message))));
             return new HttpResponse(200, "text/xml; charset=utf-8", envelope.ToString());
         }
     }

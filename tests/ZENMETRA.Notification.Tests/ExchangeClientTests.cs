@@ -85,12 +85,13 @@ namespace ZENMETRA.Notification.Tests
         }
 
         [Fact]
-        public void SendTaskSavesItInEachAssigneesTasksFolderAsTheFirstAssignee()
+        public void SendTaskCopiesItToEachAssigneesTasksFolderAsTheFirstAssigneeAndLaterMailIsNotImpersonated()
         {
             var task = new TaskInfo { Subject = "task " + Guid.NewGuid(), Body = "do it", Priority = TaskPriority.High, DueDate = new DateTime(2027, 1, 8) };
             task.AssignTo.AddRange(new[] { "first@example.com", "second@example.com" });
+            var client = Client();
 
-            Client().SendTask(task);
+            client.SendTask(task);
 
             var first = ExchangeRequests("first@example.com", task.Subject);
             var second = Assert.Single(ExchangeRequests("second@example.com", task.Subject));
@@ -101,6 +102,10 @@ namespace ZENMETRA.Notification.Tests
                 Assert.Equal("High", request.Descendants(Types + "Importance").Single().Value);
             });
             Assert.Equal("tasks", second.Descendants(Types + "DistinguishedFolderId").Single().Attribute("Id").Value);
+
+            var mail = Mail();
+            client.SendMail(mail);
+            Assert.Empty(Assert.Single(ExchangeRequests(Started.Settings.User, mail.Subject)).Descendants(Types + "SmtpAddress"));
         }
 
         [Fact]

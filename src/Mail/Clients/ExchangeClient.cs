@@ -15,7 +15,7 @@ namespace ZENMETRA.Notification.Mail.Clients
     {
         /// <summary>
         /// Sends mail, appointments and tasks through Exchange Web Services. One ExchangeService is
-        /// reused per instance.
+        /// reused per instance; each task is sent through a new one that impersonates its assignee.
         /// </summary>
         public class ExchangeClient : IMailSender
         {
@@ -163,7 +163,9 @@ namespace ZENMETRA.Notification.Mail.Clients
             public void SendTask(Notification.Mail.Common.TaskInfo taskInfo)
             {
                 //this service must user super account. to create task in others mailbox
-                var service = GetExchangeClient();
+                var account = GetExchangeClient();
+                // The task gets a service of its own, so the shared one is not left impersonating.
+                var service = new ExchangeService(account.RequestedServerVersion) { Url = account.Url, Credentials = account.Credentials };
                 //change folder to any user to who task to support impersonation.
                 service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, taskInfo.AssignTo[0]);
                 // AssignTo must hold at least one address, because AssignTo[0] is read above. Only
@@ -182,12 +184,12 @@ namespace ZENMETRA.Notification.Mail.Clients
                 task.Importance = (Importance)taskInfo.Priority;
                 task.Save();
 
-                // Saving an existing item to another folder stores a copy in each user's Tasks
+                // A saved item can't be saved again, so Copy stores a copy in each user's Tasks
                 // folder. The first user ends up with a second copy.
                 foreach (var user in taskInfo.AssignTo)
                 {
                     var folderId = new FolderId(WellKnownFolderName.Tasks, new Mailbox(user));
-                    task.Save(folderId);
+                    task.Copy(folderId);
                 }
             }
             #endregion
