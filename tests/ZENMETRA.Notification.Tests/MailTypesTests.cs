@@ -99,9 +99,10 @@ namespace ZENMETRA.Notification.Tests
         public void MailInfoWithAttachmentsRoundTripsAsADataContractAndSettingsCloneTheirType()
         {
             var settings = new Oauth2SmtpClientSettings { Server = "smtp.example.com", ClientId = "client" };
+            ((MailSettings)settings).TenantId = "tenant";
             var clone = Assert.IsType<Oauth2SmtpClientSettings>(settings.Clone());
             settings.Server = "changed";
-            Assert.Equal(("smtp.example.com", "client"), (clone.Server, clone.ClientId));
+            Assert.Equal(("smtp.example.com", "client", "tenant"), (clone.Server, ((MailSettings)clone).ClientId, clone.TenantId));
 
             var mail = new MailInfo { Subject = "s", Body = "b", From = "a@example.com", IsHtml = true };
             mail.ToRecipients.Add("to@example.com");

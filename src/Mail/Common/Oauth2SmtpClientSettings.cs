@@ -11,11 +11,11 @@ namespace ZENMETRA.Notification.Mail.Common
     public class Oauth2SmtpClientSettings : MailSettings,ICloneable
     {
         /// <summary>
-        /// Hides the base ClientId and TenantId; which one is read depends on the static type used.
+        /// Stand for the base ClientId and TenantId, so either static type reads the same values.
         /// </summary>
         [DataMember]
-        public string ClientId { get; set; }
+        public new string ClientId { get => base.ClientId; set => base.ClientId = value; }
         [DataMember]
-        public string TenantId { get; set; }
+        public new string TenantId { get => base.TenantId; set => base.TenantId = value; }
     }
 }
