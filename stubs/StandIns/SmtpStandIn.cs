@@ -1,6 +1,6 @@
 // Stand-in SMTP server on 127.0.0.1: STARTTLS, AUTH PLAIN and LOGIN against its account, XOAUTH2
 // against the tokens that the sign-in stand-in issued; each accepted message is written byte for
-// byte as an .eml file to its folder.
+// byte as an .eml file to its folder, and its delivery records whether the client ended with QUIT.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,7 +11,10 @@ using System.Text;
 
 namespace StandIns
 {
-    public record Delivery(string From, List<string> Recipients, string File);
+    public record Delivery(string From, List<string> Recipients, string File)
+    {
+        public bool Quit { get; set; }
+    }
 
     public sealed class SmtpStandIn
     {
@@ -39,6 +42,7 @@ namespace StandIns
             var secure = false;
             string user = null, from = null;
             var recipients = new List<string>();
+            var delivered = new List<Delivery>();
             Net.Write(stream, "220 localhost stand-in SMTP ready\r\n");
             for (var line = Net.ReadLine(stream); line != null; line = Net.ReadLine(stream))
             {
@@ -75,10 +79,12 @@ namespace StandIns
                             message.Append(data.StartsWith('.') ? data.Substring(1) : data).Append("\r\n");
                         var file = Path.Combine(_settings.Folder, Guid.NewGuid() + ".eml");
                         File.WriteAllBytes(file, Encoding.Latin1.GetBytes(message.ToString()));
-                        Received.Enqueue(new Delivery(from, new List<string>(recipients), file));
+                        delivered.Add(new Delivery(from, new List<string>(recipients), file));
+                        Received.Enqueue(delivered[^1]);
                         Net.Write(stream, "250 OK queued\r\n");
                         break;
                     case "QUIT":
+                        delivered.ForEach(d => d.Quit = true);
                         Net.Write(stream, "221 Bye\r\n");
                         return;
                     default:

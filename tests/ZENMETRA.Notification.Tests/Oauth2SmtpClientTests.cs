@@ -28,7 +28,7 @@ namespace ZENMETRA.Notification.Tests
         }
 
         [Fact]
-        public void SendsWithACachedTokenAndRetriesOnceWithAFreshOneAfter535()
+        public void SendsAndQuitsWithACachedTokenAndRetriesOnceWithAFreshOneAfter535()
         {
             var servers = Servers.Started;
             var cache = MSALCacheHelper.Instance();
@@ -41,6 +41,7 @@ namespace ZENMETRA.Notification.Tests
             Assert.NotNull(token);
             var (delivery, message) = Servers.ReceivedMail(first.Subject);
             Assert.Equal(new[] { "to@example.com" }, delivery.Recipients);
+            Assert.True(delivery.Quit);
             Assert.Equal("<b>oauth2</b>", message.HtmlBody);
             Assert.Equal("a.txt", Assert.Single(message.Attachments).ContentDisposition.FileName);
 

@@ -89,9 +89,9 @@ namespace ZENMETRA.Notification.Mail.Clients
             /// </summary>
             private SmtpClient ConnectAndAuthenticateSmtpServer(string server, int port, string userName, bool reTryAgain = false)
             {
+                var client = new MailKit.Net.Smtp.SmtpClient();
                 try
                 {
-                    var client = new MailKit.Net.Smtp.SmtpClient();
                     // Token failures are caught by the same handler. Only an
                     // AuthenticationException whose message contains 535 leads to a retry.
                     var accessToken = GetMsalTokenAsync(_instanceSettings.ClientId, _instanceSettings.TenantId);
@@ -105,6 +105,7 @@ namespace ZENMETRA.Notification.Mail.Clients
                 }
                 catch (Exception exp)
                 {
+                    client.Dispose();
                     //Error while process retrieve token from catch or smtp operation
                     if (exp is AuthenticationException && exp.Message.Contains("535") && reTryAgain == false)
                     {
@@ -152,12 +153,13 @@ namespace ZENMETRA.Notification.Mail.Clients
                 try
                 {
 
-                    // A connected, authenticated client is made for each send. It is never
-                    // disconnected or disposed here.
-                    var smtpClient = CreateSmtpClient();
+                    // A connected, authenticated client is made for each send, then disconnected
+                    // and disposed.
+                    using var smtpClient = CreateSmtpClient();
 
                     var smtpMailMessage = MapToMailKitSmtpMessage(message);
                     smtpClient.Send(smtpMailMessage);
+                    smtpClient.Disconnect(true);
                 }
                 catch (Exception exp)
                 {
