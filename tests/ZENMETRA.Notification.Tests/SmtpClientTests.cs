@@ -50,6 +50,11 @@ namespace ZENMETRA.Notification.Tests
             while (parts.MoveNext()) related ??= parts.Current as MultipartRelated;
             Assert.Contains(related, part => part.ContentId == "CONTENT_ID1.png");
             File.Delete(file);
+
+            var withoutAttachments = new MailInfo { From = Servers.Started.Settings.User, Subject = "smtp " + Guid.NewGuid(), IsHtml = true, Body = "<p>Hello</p>", Attachments = null };
+            withoutAttachments.ToRecipients.Add("to@example.com");
+            NMail.DefaultMailClient.CreateNew(Settings(Servers.Started.Settings.Password)).SendMail(withoutAttachments);
+            Assert.Equal("<p>Hello</p>", Servers.ReceivedMail(withoutAttachments.Subject).Message.HtmlBody.TrimEnd());
         }
 
         [Fact]

@@ -2,6 +2,7 @@
 
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Mail;
 using ZENMETRA.Common.Utils.Extensions;
 using ZENMETRA.Notification.Mail.Base;
@@ -125,9 +126,8 @@ namespace ZENMETRA.Notification.Mail.Clients
                     //From https://msdn.microsoft.com/en-us/library/system.net.mail.mailmessage.isbodyhtml%28v=vs.110%29.aspx
                     //When using this property to send HTML-formatted mail, you should set the media type of the Body property to text/html using an AlternateView because many e-mail clients do not interpret e-mail as HTML by default.
                     var mainBody = AlternateView.CreateAlternateViewFromString(mailInfo.Body, null, System.Net.Mime.MediaTypeNames.Text.Html);
-                    // This branch has no null check, unlike the plain-text branch, so Attachments
-                    // must not be null when IsHtml is true.
-                    foreach (var attachmentInfo in mailInfo.Attachments)
+                    // Null Attachments count as none, as in the plain-text branch.
+                    foreach (var attachmentInfo in mailInfo.Attachments ?? Enumerable.Empty<AttachmentInfo>())
                     {
                         // Inline parts become LinkedResources under the HTML view so the body can
                         // reference them by ContentId, as in cid:logo.
