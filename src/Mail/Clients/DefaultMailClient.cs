@@ -92,11 +92,11 @@ namespace ZENMETRA.Notification.Mail.Clients
             /// <param name="message"></param>
             public void SendMail(MailInfo message)
             {
-                // A new SmtpClient is built for each send. Neither it nor the message is disposed
-                // here.
-                var smtpClient = CreateSmtpClient();
+                // A new SmtpClient is built for each send. It and the message, with its attachment
+                // streams, are disposed after it.
+                using var smtpClient = CreateSmtpClient();
 
-                var smtpMailMessage = MapToSmtpMailMessage(message);
+                using var smtpMailMessage = MapToSmtpMailMessage(message);
                 smtpClient.Send(smtpMailMessage);
             }
 
