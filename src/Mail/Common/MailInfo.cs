@@ -71,6 +71,8 @@ namespace ZENMETRA.Notification.Mail.Common
                 try
                 {
                     var imgSrc = ((Match)item).Groups[1].Value;
+                    // A repeated image was already rewritten with its first match's content id.
+                    if (!this.Body.Contains(imgSrc)) continue;
                     // A plain URL has no comma, so indexing part 1 throws and that image is
                     // skipped through the catch.
                     var imgBytes = Convert.FromBase64String(imgSrc.Split(',')[1]);
@@ -81,7 +83,7 @@ namespace ZENMETRA.Notification.Mail.Common
                     imgInfo.IsInline = true;
                     this.Attachments.Add(imgInfo);
                     // Replace swaps every occurrence, so a repeated identical image is rewritten
-                    // at its first match.
+                    // at its first match and shares its attachment.
                     this.Body = this.Body.Replace(imgSrc, "cid:" + contentId);
                     contentIdCounter++;
                 }
