@@ -266,7 +266,7 @@ namespace ZENMETRA.Notification.Mail.Clients
                     try
                     {
                         // interactive flow doesnot support Public client application so User Password flow used instead !
-                        result = app.AcquireTokenByUsernamePassword(scopes, _instanceSettings.UserName, _instanceSettings.Password).ExecuteAsync().Result.AccessToken;
+                        result = app.AcquireTokenByUsernamePassword(scopes, _instanceSettings.UserName, _instanceSettings.Password).ExecuteAsync().GetAwaiter().GetResult().AccessToken;
 
                         //Acquire the token and put it in the cache
                         
