@@ -60,11 +60,10 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>
         /// Posts one CreateItem request for the item and returns the new item's ID.
         /// </summary>
-        internal string CreateItem(XElement item, string messageDisposition, SendInvitationsMode? invitations, FolderId savedItemFolderId)
+        internal string CreateItem(XElement item, string messageDisposition, SendInvitationsMode? invitations)
         {
             var createItem = new XElement(Messages + "CreateItem",
                 new XAttribute("MessageDisposition", messageDisposition ?? "SaveOnly"),
-                savedItemFolderId == null ? null : new XElement(Messages + "SavedItemFolderId", savedItemFolderId.ToXml()),
                 new XElement(Messages + "Items", item));
             if (invitations != null) createItem.SetAttributeValue("SendMeetingInvitations", invitations);
             return Post(createItem);

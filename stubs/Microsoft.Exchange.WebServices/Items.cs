@@ -116,13 +116,13 @@ namespace Microsoft.Exchange.WebServices.Data
             return new XElement(ExchangeService.Types + name, value);
         }
 
-        protected void Create(string messageDisposition, SendInvitationsMode? invitations, FolderId folderId)
+        protected void Create(string messageDisposition, SendInvitationsMode? invitations)
         {
             if (_id != null) throw new InvalidOperationException("The item has already been created and has an ID; it can't be created again.");
             var item = new XElement(ExchangeService.Types + _elementName, Field("Subject", Subject),
                 Body == null ? null : new XElement(ExchangeService.Types + "Body", new XAttribute("BodyType", Body.BodyType), Body.Text ?? ""),
                 Fields());
-            _id = _service.CreateItem(item, messageDisposition, invitations, folderId);
+            _id = _service.CreateItem(item, messageDisposition, invitations);
         }
 
         public void Copy(FolderId destinationFolderId)
@@ -147,12 +147,12 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Send()
         {
-            Create("SendOnly", null, null);
+            Create("SendOnly", null);
         }
 
         public void SendAndSaveCopy()
         {
-            Create("SendAndSaveCopy", null, null);
+            Create("SendAndSaveCopy", null);
         }
 
         protected override IEnumerable<object> Fields()
@@ -184,7 +184,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Save(SendInvitationsMode sendInvitationsMode)
         {
-            Create(null, sendInvitationsMode, null);
+            Create(null, sendInvitationsMode);
         }
 
         protected override IEnumerable<object> Fields()
@@ -212,12 +212,7 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public void Save()
         {
-            Create(null, null, null);
-        }
-
-        public void Save(FolderId destinationFolderId)
-        {
-            Create(null, null, destinationFolderId);
+            Create(null, null);
         }
 
         protected override IEnumerable<object> Fields()

@@ -1,7 +1,7 @@
 // Stand-in for an Exchange server: HTTP on 127.0.0.1 at /EWS/Exchange.asmx with Basic credentials
 // checked against its account; each CreateItem request is written as a file named by the new item's
-// ID to its folder, under the mailbox it targets (the folder's mailbox, else the impersonated user,
-// else the account); a CopyItem request is written the same way, with the copied item's Items.
+// ID to its folder, under the impersonated user's mailbox, else the account's; a CopyItem request is
+// written the same way under its target folder's mailbox, with the copied item's Items.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,7 +40,7 @@ namespace StandIns
             {
                 var call = XDocument.Parse(request.Body).Descendants().Single(e => e.Name == Messages + "CreateItem" || e.Name == Messages + "CopyItem");
                 operation = call.Name.LocalName;
-                var mailbox = (string)call.Element(Messages + (operation == "CopyItem" ? "ToFolderId" : "SavedItemFolderId"))?.Descendants(Types + "EmailAddress").FirstOrDefault()
+                var mailbox = (string)call.Element(Messages + "ToFolderId")?.Descendants(Types + "EmailAddress").FirstOrDefault()
                               ?? (string)call.Document.Descendants(Types + "SmtpAddress").FirstOrDefault()
                               ?? _settings.User;
                 if (operation == "CopyItem")
