@@ -94,7 +94,7 @@ namespace ZENMETRA.Notification.Mail.Clients
                 {
                     // Token failures are caught by the same handler. Only an
                     // AuthenticationException whose message contains 535 leads to a retry.
-                    var accessToken = GetMsalTokenAsync(_instanceSettings.ClientId, _instanceSettings.TenantId);
+                    var accessToken = GetMsalToken(_instanceSettings.ClientId, _instanceSettings.TenantId);
 
                     // StartTls needs a port that offers STARTTLS. Port 465 expects implicit TLS
                     // and will not work here.
@@ -248,7 +248,7 @@ namespace ZENMETRA.Notification.Mail.Clients
             /// <param name="tenantId"></param>
             /// <returns></returns>
             /// <exception cref="MsalUiRequiredException"></exception>
-            private string GetMsalTokenAsync(string clientID, string tenantId)
+            private string GetMsalToken(string clientID, string tenantId)
             {
                 var result = string.Empty;
                 //Try to fetch the token from cache
