@@ -163,9 +163,9 @@ namespace ZENMETRA.Notification.Mail.Clients
             public void SendTask(Notification.Mail.Common.TaskInfo taskInfo)
             {
                 //this service must user super account. to create task in others mailbox
-                var account = GetExchangeClient();
+                var sharedService = GetExchangeClient();
                 // The task gets a service of its own, so the shared one is not left impersonating.
-                var service = new ExchangeService(account.RequestedServerVersion) { Url = account.Url, Credentials = account.Credentials };
+                var service = new ExchangeService(sharedService.RequestedServerVersion) { Url = sharedService.Url, Credentials = sharedService.Credentials };
                 //change folder to any user to who task to support impersonation.
                 service.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, taskInfo.AssignTo[0]);
                 // AssignTo must hold at least one address, because AssignTo[0] is read above. Only
