@@ -66,11 +66,11 @@ namespace ZENMETRA.Notification.Mail.Common
             // Matches are taken from the body before it is rewritten, so replacements do not
             // affect which images are found.
             var matches = imgSrcRegEx.Matches(this.Body);
-            foreach (var item in matches)
+            foreach (Match match in matches)
             {
                 try
                 {
-                    var imgSrc = ((Match)item).Groups[1].Value;
+                    var imgSrc = match.Groups[1].Value;
                     // A repeated image was already rewritten with its first match's content id.
                     if (!this.Body.Contains(imgSrc)) continue;
                     // A plain URL has no comma, so indexing part 1 throws and that image is
