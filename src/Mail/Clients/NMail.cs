@@ -191,7 +191,7 @@ namespace ZENMETRA.Notification.Mail.Clients
 
                 if (email.IsHtml)
                 {
-                    builder.HtmlBody = email.Body; ;
+                    builder.HtmlBody = email.Body;
                 }
                 else
                 {
