@@ -36,8 +36,8 @@ namespace ZENMETRA.Notification.Tests
         }
 
         /// <summary>
-        /// The CreateItem requests that the Exchange stand-in stored under a mailbox for an item
-        /// with the subject.
+        /// The CreateItem and CopyItem requests that the Exchange stand-in stored under a mailbox for
+        /// an item with the subject.
         /// </summary>
         public static XElement[] ExchangeRequests(string mailbox, string subject)
         {
